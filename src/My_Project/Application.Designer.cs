@@ -1,0 +1,9 @@
+namespace AutoUpdate.My
+{
+    internal class MyApplication : Microsoft.VisualBasic.ApplicationServices.ApplicationBase
+    {
+        public MyApplication()
+        {
+        }
+    }
+}
