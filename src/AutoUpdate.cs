@@ -138,8 +138,8 @@ namespace AutoUpdate
                                     }
 
                                     string strLaunch = String.Concat(Application.ExecutablePath, "|", UpdatePath, "|", Strings.Split(LoadedLst[intRecRead], "|")[1], "|", strDelimiter, "|", Interaction.Command());
-                                    requestObj.DownloadFile(RemotePath + @"\AutoUpdate.exe", Application.StartupPath + @"\AutoUpdate.exe");
-                                    Process.Start(Application.StartupPath + @"\AutoUpdate.exe", strLaunch);
+                                    requestObj.DownloadFile(RemotePath + @"\AutoUpdate.exe", Path.Combine(Application.StartupPath, "AutoUpdate.exe"));
+                                    Process.Start(Path.Combine(Application.StartupPath, "AutoUpdate.exe"), strLaunch);
                                     retValue = true;
                                     break;
                                 }
