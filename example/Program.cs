@@ -9,6 +9,12 @@ namespace Example
         [STAThread]
         static void Main(string[] args)
         {
+            if (args.Length == 0)
+            {
+                Console.WriteLine("usage: Example.exe REMOTEPATH [CODE ...]");
+                return;
+            }
+
             string CommandLine = "";
             var Codice = args.Length > 1 ? args.Skip(1).ToList() : null;
 

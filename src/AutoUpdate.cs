@@ -96,7 +96,7 @@ namespace AutoUpdate
                 }
 
                 //////  Gestisce la segnalazione di blacklist
-                if (strMsg.ToUpper().StartsWith("AVVISA") & Strings.Split(strMsg, "~").Length > 0)
+                if (strMsg.ToUpper().StartsWith("AVVISA") & Strings.Split(strMsg, "~").Length > 1)
                 {
                     Interaction.MsgBox(Strings.Split(strMsg, "~")[1], MsgBoxStyle.Information, "Avviso");
                 }
@@ -207,8 +207,7 @@ namespace AutoUpdate
             // esegue il ping
             try
             {
-                uri = new Uri(host);
-                addresses = Dns.GetHostAddresses(uri.DnsSafeHost);
+                addresses = Dns.GetHostAddresses(Uri.TryCreate(host, UriKind.Absolute, out uri) ? uri.DnsSafeHost : host);
 
                 if (addresses.Length > 0)
                     host = addresses[0].ToString();

@@ -96,6 +96,7 @@ namespace AutoUpdate.Tests
         {
             var ping = new PingTest();
             Assert.True(ping.startPingTest(remote + "/update.dat"));
+            Assert.True(ping.startPingTest("127.0.0.1"));
             Assert.False(ping.startPingTest("http://host.invalid/"));
             Assert.False(ping.startPingTest("no url"));
         }
