@@ -20,7 +20,7 @@ namespace AutoUpdate
 
         public bool a(ref string CommandLine, string RemotePath, string ipPingTest = "", string proxyIP = "", string proxyPort = "", System.Collections.Generic.List<string> Codice = null)
         {
-            Cursor.Current = System.Windows.Forms.Cursors.WaitCursor;
+            Cursor.Current = Cursors.WaitCursor;
             string strUpdateAuthList, strBlackList, MyName, UpdatePath, SplittedData, strDelimiter;
             System.Collections.Generic.List<string> LoadedLst = new System.Collections.Generic.List<string>();
             System.Collections.Generic.List<string> MsgLst = new System.Collections.Generic.List<string>();
@@ -84,7 +84,7 @@ namespace AutoUpdate
 
                     BlackListFile.Close();
 
-                    for (int i = 0, loopTo = LoadedLst.Count - 1; i <= loopTo; i++)
+                    for (int i = 0; i < LoadedLst.Count; i++)
                     {
                         if (esiste(LoadedLst[i], Codice))
                         {
@@ -165,18 +165,13 @@ namespace AutoUpdate
 
         private bool esiste(string str, System.Collections.Generic.List<string> lst)
         {
-            bool returnValue = false;
-
             foreach (string s in lst)
             {
                 if (s == str)
-                {
-                    returnValue = true;
-                    return returnValue;
-                }
+                    return true;
             }
 
-            return returnValue;
+            return false;
         }
     }
 
