@@ -29,7 +29,7 @@ namespace AutoUpdate
             string strMsg = "";
             bool blnSegnalaBlackList = false;
 
-            if (proxyIP != "" & proxyPort != "")
+            if (proxyIP != "" && proxyPort != "")
             {
                 WebRequest.DefaultWebProxy = new WebProxy("http://" + proxyIP + ":" + proxyPort);
             }
@@ -96,7 +96,7 @@ namespace AutoUpdate
                 }
 
                 //////  Gestisce la segnalazione di blacklist
-                if (strMsg.ToUpper().StartsWith("AVVISA") & Strings.Split(strMsg, "~").Length > 1)
+                if (strMsg.ToUpper().StartsWith("AVVISA") && Strings.Split(strMsg, "~").Length > 1)
                 {
                     Interaction.MsgBox(Strings.Split(strMsg, "~")[1], MsgBoxStyle.Information, "Avviso");
                 }
